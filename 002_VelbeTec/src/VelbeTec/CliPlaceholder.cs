@@ -1,0 +1,10 @@
+namespace VelbeTec
+{
+    public class CliPlaceholder
+    {
+        public CliPlaceholder()
+        {
+        }
+
+    }
+}
