@@ -9,6 +9,7 @@ using System.Net;
 using System.Collections.Specialized;
 
 using System.IO;
+using System.Configuration;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
 
@@ -62,7 +63,7 @@ namespace TalteTia
 
         public void _setCameraNameWithDeviceid(object state)
         {
-            string url = string.Format("{0}://{1}/api/device/setting", "https", "app.camerahub.example");
+            string url = string.Format("{0}/api/device/setting", ConfigurationManager.AppSettings["CloudService"]);
 
             WebClient wc = new WebClient();
             wc.Encoding = System.Text.Encoding.ASCII;
@@ -160,7 +161,7 @@ namespace TalteTia
 
         private void _detectCameraWithDeviceid(object state)
         {
-            string url = string.Format("{0}://{1}/api/user/cameralist?access_token={2}", "https", "app.camerahub.example", global.access_token);
+            string url = string.Format("{0}/api/user/cameralist?access_token={1}", ConfigurationManager.AppSettings["CloudService"], global.access_token);
 
             WebClient wc = new WebClient();
             wc.Encoding = System.Text.Encoding.ASCII;
@@ -208,7 +209,7 @@ namespace TalteTia
             // 本来はSerial情報からDeviceIDを取ってきたいが、serial情報が取得できないので、オーナー権限で取得できる
             // cameralistから取得する。
 
-            string url = string.Format("{0}://{1}/api/user/cameralist?access_token={2}", "https", "app.camerahub.example", global.access_token);
+            string url = string.Format("{0}/api/user/cameralist?access_token={1}", ConfigurationManager.AppSettings["CloudService"], global.access_token);
 
             WebClient wc = new WebClient();
             wc.Encoding = System.Text.Encoding.ASCII;
@@ -298,7 +299,7 @@ namespace TalteTia
             {
                 case ESPYDER_CAMERA_SETTING_TYPE.ESPYDER_CAMERA_ACTIVATE:
                     {
-                        string url = string.Format("{0}://{1}/api/device/activate", "https", "app.camerahub.example");
+                        string url = string.Format("{0}/api/device/activate", ConfigurationManager.AppSettings["CloudService"]);
 
                         WebClient wc = new WebClient();
                         wc.Encoding = System.Text.Encoding.ASCII;
@@ -819,7 +820,7 @@ namespace TalteTia
             // access_tokenがついている間以下を実行する。
             // ModelIDからカメラ記述子を取り出す
 
-            string url = string.Format("{0}://{1}/api/device/authorize", "https", "app.camerahub.example");
+            string url = string.Format("{0}/api/device/authorize", ConfigurationManager.AppSettings["CloudService"]);
 
             WebClient wc = new WebClient();
             wc.Encoding = System.Text.Encoding.ASCII;
@@ -841,7 +842,7 @@ namespace TalteTia
                 settingType = ESPYDER_CAMERA_SETTING_TYPE.ESPYDER_CAMERA_NONE;
 
                 CameraActivationState activationState = regist.GetCameraActivationState();
-                if (activationState == CameraActivationState.ACTIVATION_STATE_NOT_ACTIVATED)
+                if (activationState == CameraActivationState.E_CAMERA_ACTIVATION_INACTIVE)
                 {
                     // まだアクティベートされていないカメラ
                     if (global.device_authorize.is_activated == "True")
@@ -951,12 +952,9 @@ namespace TalteTia
                         regist.GetWifiAPPageInfo(ref current_page, ref total_pages);
                         if (current_page < total_pages)
                         {
-                            do
-                            {
-                                current_page++;
-                                _requestWifiAPListToCameraPage(current_page);
-                            }
-                            while (current_page < total_pages);
+                            // the nested call walks the pages after this one
+                            current_page++;
+                            _requestWifiAPListToCameraPage(current_page);
                         }
 
                         return 0;
