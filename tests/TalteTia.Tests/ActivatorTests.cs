@@ -72,8 +72,8 @@ public class ActivatorTests
         Assert.NotNull(activator.camera.token);
 
         Register(activator);
-        activator.activateCamera("user-other");
         global.access_token = "user-other";
+        activator.activateCamera("user-other");
         Assert.Equal(CAMERA_ACTIVATE_STATE.ACTIVATE_ERROR_NO_OWNER, Await(() => global.activate_state, CAMERA_ACTIVATE_STATE.ACTIVATING));
     }
 
@@ -88,5 +88,73 @@ public class ActivatorTests
         Assert.Equal(9, global.ap.Count);
         Assert.Equal(global.ap.OrderByDescending(ap => ap.signalStrength).Select(ap => ap.signalStrength), global.ap.Select(ap => ap.signalStrength));
         Assert.Empty(global.ap.Single(ap => ap.ssid == "Cafe Free").securityList);
+    }
+
+    [Fact]
+    public void SendAuthCommand_RegistersANewCamera_AndChangesTheWifiOfOneSetUp()
+    {
+        SpyderCameraActivator activator = Activate("user-regist");
+        Register(activator);
+
+        activator.activateCamera("user-regist");
+        Assert.Equal(CAMERA_ACTIVATE_STATE.ACTIVATED, Await(() => global.activate_state, CAMERA_ACTIVATE_STATE.ACTIVATING));
+        Register(activator);
+    }
+
+    [Fact]
+    public void DetectCamera_FindsTheRegisteredCameraConnected()
+    {
+        SpyderCameraActivator activator = Activate("user-detect");
+        Register(activator);
+
+        activator.detectCameraWithDeviceid();
+        Assert.Equal(CAMERA_DETECT_STATE.DETECTED, Await(() => global.detect_state, CAMERA_DETECT_STATE.DETECTING));
+    }
+
+    [Fact]
+    public void SetCameraName_NamesTheCamera_OrKeepsTheServicesError()
+    {
+        SpyderCameraActivator activator = Activate("user-name");
+        Register(activator);
+
+        global.form.camere_name = "Porch";
+        activator.setCameraNameWithDeviceid();
+        Assert.Equal(CAMERA_SETTING_STATE.SETTED, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
+        Assert.Equal("Porch", global.device_setting.name);
+
+        global.form.camere_name = "";
+        activator.setCameraNameWithDeviceid();
+        Assert.Equal(CAMERA_SETTING_STATE.SETTING_ERROR, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
+        Assert.Equal("invalid_name", global.last_error.error);
+    }
+
+    [Fact]
+    public void SetAdjustFinIfNeeded_Finishes()
+    {
+        Start("user-adjust").SetAdjustFinIfNeeded();
+        Assert.Equal(CAMERA_INIT_STATE.SET_ADJUST_FIN_FINISHED, Await(() => global.init_state, CAMERA_INIT_STATE.INITIALIZED));
+    }
+
+    [Fact]
+    public void Readjusting_UpdatesTheFirmware_UntilNoUpdateIsNeeded()
+    {
+        SpyderCameraActivator activator = Start("user-readjust");
+        global.form.ssid = "Home Network";
+        global.form.ssid_password = "secret-pass";
+
+        Readjust(activator.SetupReadjusting, CAMERA_SETUP_READJUSTING_STATE.COMMAND_OK);
+        Readjust(activator.IsNeedUpdating, CAMERA_SETUP_READJUSTING_STATE.NETWORK_SETTING);
+        Readjust(activator.SetNetworkSettings, CAMERA_SETUP_READJUSTING_STATE.START_UPDATING);
+        Readjust(activator.UpdateFirmware, CAMERA_SETUP_READJUSTING_STATE.UPDATING);
+        Readjust(activator.ConfirmFirmwareVersion, CAMERA_SETUP_READJUSTING_STATE.FINALIZING);
+        Readjust(activator.SetAdjustFin, CAMERA_SETUP_READJUSTING_STATE.COMPLETED);
+        Readjust(activator.IsNeedUpdating, CAMERA_SETUP_READJUSTING_STATE.UPDATING_NOT_NEEDED);
+    }
+
+    private void Readjust(Action job, CAMERA_SETUP_READJUSTING_STATE expected)
+    {
+        global.readjusting_state = CAMERA_SETUP_READJUSTING_STATE.NONE;
+        job();
+        Assert.Equal(expected, Await(() => global.readjusting_state, CAMERA_SETUP_READJUSTING_STATE.NONE));
     }
 }
