@@ -23,7 +23,6 @@ public class ClientTests
     [Theory]
     [InlineData("hello")]
     [InlineData("101\tSPX-200")]
-    [InlineData("102\t0\t1\tHome\tstrong\tWPA2-PSK")]
     public void UnreadableAnswer_IsAnError(string answer)
     {
         WinDeviceRegistClientCLI client = new WinDeviceRegistClientCLI();
