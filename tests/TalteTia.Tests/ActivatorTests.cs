@@ -122,6 +122,11 @@ public class ActivatorTests
         Assert.Equal(CAMERA_SETTING_STATE.SETTED, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
         Assert.Equal("Porch", global.device_setting.name);
 
+        global.form.camere_name = "玄関カメラ";
+        activator.setCameraNameWithDeviceid();
+        Assert.Equal(CAMERA_SETTING_STATE.SETTED, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
+        Assert.Equal("玄関カメラ", global.device_setting.name);
+
         global.form.camere_name = "";
         activator.setCameraNameWithDeviceid();
         Assert.Equal(CAMERA_SETTING_STATE.SETTING_ERROR, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));

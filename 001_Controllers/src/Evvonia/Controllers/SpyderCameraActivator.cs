@@ -66,7 +66,7 @@ namespace TalteTia
             string url = string.Format("{0}/api/device/setting", ConfigurationManager.AppSettings["CloudService"]);
 
             WebClient wc = new WebClient();
-            wc.Encoding = System.Text.Encoding.ASCII;
+            wc.Encoding = System.Text.Encoding.UTF8;
 
             NameValueCollection newColl = new System.Collections.Specialized.NameValueCollection();
 
@@ -77,7 +77,7 @@ namespace TalteTia
             try
             {
                 byte[] resBytes = wc.UploadValues(new Uri(url), newColl);
-                string resStr = System.Text.Encoding.ASCII.GetString(resBytes);
+                string resStr = System.Text.Encoding.UTF8.GetString(resBytes);
 
                 global.device_setting = JsonConvert.DeserializeObject<DeviceSetting>(resStr);
 
@@ -164,14 +164,14 @@ namespace TalteTia
             string url = string.Format("{0}/api/user/cameralist?access_token={1}", ConfigurationManager.AppSettings["CloudService"], global.access_token);
 
             WebClient wc = new WebClient();
-            wc.Encoding = System.Text.Encoding.ASCII;
+            wc.Encoding = System.Text.Encoding.UTF8;
 
             for (int i = 0; i < 30; i++)
             {
                 try
                 {
                     byte[] resBytes = wc.DownloadData(new Uri(url));
-                    string resStr = System.Text.Encoding.ASCII.GetString(resBytes);
+                    string resStr = System.Text.Encoding.UTF8.GetString(resBytes);
 
                     CameraDataList cameraDataList = JsonConvert.DeserializeObject<CameraDataList>(resStr);
                     foreach (CameraData cameraData in cameraDataList.list)
@@ -212,12 +212,12 @@ namespace TalteTia
             string url = string.Format("{0}/api/user/cameralist?access_token={1}", ConfigurationManager.AppSettings["CloudService"], global.access_token);
 
             WebClient wc = new WebClient();
-            wc.Encoding = System.Text.Encoding.ASCII;
+            wc.Encoding = System.Text.Encoding.UTF8;
 
             try
             {
                 byte[] resBytes = wc.DownloadData(new Uri(url));
-                string resStr = System.Text.Encoding.ASCII.GetString(resBytes);
+                string resStr = System.Text.Encoding.UTF8.GetString(resBytes);
 
                 CameraDataList cameraDataList = JsonConvert.DeserializeObject<CameraDataList>(resStr);
                 foreach (CameraData cameraData in cameraDataList.list)
@@ -302,7 +302,7 @@ namespace TalteTia
                         string url = string.Format("{0}/api/device/activate", ConfigurationManager.AppSettings["CloudService"]);
 
                         WebClient wc = new WebClient();
-                        wc.Encoding = System.Text.Encoding.ASCII;
+                        wc.Encoding = System.Text.Encoding.UTF8;
 
                         regist.GetSecret();
 
@@ -314,7 +314,7 @@ namespace TalteTia
                         try
                         {
                             byte[] resBytes = wc.UploadValues(new Uri(url), newColl);
-                            string resStr = System.Text.Encoding.ASCII.GetString(resBytes);
+                            string resStr = System.Text.Encoding.UTF8.GetString(resBytes);
 
                             global.device_activate = JsonConvert.DeserializeObject<DeviceActivate>(resStr);
                             global.deviceid = global.device_activate.deviceid;
@@ -823,7 +823,7 @@ namespace TalteTia
             string url = string.Format("{0}/api/device/authorize", ConfigurationManager.AppSettings["CloudService"]);
 
             WebClient wc = new WebClient();
-            wc.Encoding = System.Text.Encoding.ASCII;
+            wc.Encoding = System.Text.Encoding.UTF8;
 
             string secret = regist.GetSecret();
 
@@ -836,7 +836,7 @@ namespace TalteTia
             try
             {
                 byte[] resBytes = wc.UploadValues(new Uri(url), newColl);
-                string resStr = System.Text.Encoding.ASCII.GetString(resBytes);
+                string resStr = System.Text.Encoding.UTF8.GetString(resBytes);
 
                 global.device_authorize = JsonConvert.DeserializeObject<DeviceAuthorize>(resStr);
                 settingType = ESPYDER_CAMERA_SETTING_TYPE.ESPYDER_CAMERA_NONE;
@@ -903,7 +903,7 @@ namespace TalteTia
                     newColl.Add("force_generate_token", "true");
 
                     resBytes = wc.UploadValues(new Uri(url), newColl);
-                    resStr = System.Text.Encoding.ASCII.GetString(resBytes);
+                    resStr = System.Text.Encoding.UTF8.GetString(resBytes);
 
                     global.device_authorize = JsonConvert.DeserializeObject<DeviceAuthorize>(resStr);
                 }
