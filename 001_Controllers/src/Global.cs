@@ -37,7 +37,7 @@ namespace TalteTia
     // What the user enters in the setup pages
     public class SetupForm
     {
-        public string camere_name;
+        public string camera_name;
         public string ssid;
         public string ssid_password;
     }

@@ -117,17 +117,17 @@ public class ActivatorTests
         SpyderCameraActivator activator = Activate("user-name");
         Register(activator);
 
-        global.form.camere_name = "Porch";
+        global.form.camera_name = "Porch";
         activator.setCameraNameWithDeviceid();
         Assert.Equal(CAMERA_SETTING_STATE.SETTED, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
         Assert.Equal("Porch", global.device_setting.name);
 
-        global.form.camere_name = "玄関カメラ";
+        global.form.camera_name = "玄関カメラ";
         activator.setCameraNameWithDeviceid();
         Assert.Equal(CAMERA_SETTING_STATE.SETTED, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
         Assert.Equal("玄関カメラ", global.device_setting.name);
 
-        global.form.camere_name = "";
+        global.form.camera_name = "";
         activator.setCameraNameWithDeviceid();
         Assert.Equal(CAMERA_SETTING_STATE.SETTING_ERROR, Await(() => global.setting_state, CAMERA_SETTING_STATE.SETTING));
         Assert.Equal("invalid_name", global.last_error.error);

@@ -72,7 +72,7 @@ namespace TalteTia
 
             newColl.Add("access_token", global.access_token);
             newColl.Add("deviceid", global.deviceid);
-            newColl.Add("name", global.form.camere_name);
+            newColl.Add("name", global.form.camera_name);
 
             try
             {
