@@ -3,8 +3,6 @@ using System.Text;
 
 using System.Threading;
 
-using TalteTia;
-
 using System.Net;
 using System.Collections.Specialized;
 
@@ -294,8 +292,7 @@ namespace TalteTia
 
         public int noticeActivationForCamera()
         {
-            ESPYDER_CAMERA_SETTING_TYPE type = settingType;
-            switch (type)
+            switch (settingType)
             {
                 case ESPYDER_CAMERA_SETTING_TYPE.ESPYDER_CAMERA_ACTIVATE:
                     {
@@ -421,17 +418,17 @@ namespace TalteTia
         public int _SetAdjustFinIfNeededSub()
         {
             int err = 0;
-            byte[] getSettingBytes = null;
+            byte[] sendBytes = null;
             byte[] answerBytes = null;
 
-            err = regist.SetAdjustFin(ref getSettingBytes);
+            err = regist.SetAdjustFin(ref sendBytes);
             if (err != 0)
             {
                 global.setup.sendActivatorEvent(this, CAMERA_INIT_STATE.INIT_ERROR);
                 return err;
             }
 
-            err = transfer.SendData(ref answerBytes, getSettingBytes);
+            err = transfer.SendData(ref answerBytes, sendBytes);
             if (err != 0)
             {
                 global.setup.sendActivatorEvent(this, CAMERA_INIT_STATE.INIT_ERROR);
@@ -461,17 +458,17 @@ namespace TalteTia
         public int _SetupReadjustingSub()
         {
             int err = 0;
-            byte[] getSettingBytes = null;
+            byte[] sendBytes = null;
             byte[] answerBytes = null;
 
-            err = regist.Readjust(ref getSettingBytes);
+            err = regist.Readjust(ref sendBytes);
             if (err != 0)
             {
                 global.setup.sendActivatorEvent(this, CAMERA_SETUP_READJUSTING_STATE.ERROR);
                 return err;
             }
 
-            err = transfer.SendData(ref answerBytes, getSettingBytes);
+            err = transfer.SendData(ref answerBytes, sendBytes);
             if (err != 0)
             {
                 global.setup.sendActivatorEvent(this, CAMERA_SETUP_READJUSTING_STATE.ERROR);
@@ -508,16 +505,16 @@ namespace TalteTia
         public int _IsNeedUpdatingSub()
         {
             int err = 0;
-            byte[] getSettingBytes = null;
+            byte[] sendBytes = null;
             byte[] answerBytes = null;
 
-            err = regist.GetFirmwareVersion(ref getSettingBytes);
+            err = regist.GetFirmwareVersion(ref sendBytes);
             if (err != 0)
             {
                 return err;
             }
 
-            err = transfer.SendData(ref answerBytes, getSettingBytes);
+            err = transfer.SendData(ref answerBytes, sendBytes);
             if (err != 0)
             {
                 return err;
