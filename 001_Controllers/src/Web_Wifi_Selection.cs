@@ -51,7 +51,7 @@ namespace TalteTia
                     string pre = "show_wifilist([";
                     string post = "]);";
                     string naka = String.Join(",", s.ToArray());
-                    object[] o = { pre + naka + post }; ;
+                    object[] o = { pre + naka + post };
                     webBrowser1.Document.InvokeScript("eval", o);
                     webBrowser1.Document.InvokeScript("show_indicator", new Object[] { false });
                     //=== APのリストを表示 ここまで ================
@@ -102,7 +102,7 @@ namespace TalteTia
         {
             base.OnLinkClicked(sender, e);
 
-            string title = ((HtmlElement)sender).GetAttribute("title").ToString();
+            string title = ((HtmlElement)sender).GetAttribute("title");
             if (title == "rescan") //再検索する
             {
                 //最後の検索結果に関わらず、再検索を開始する

@@ -173,9 +173,8 @@ namespace TalteTia
 		public unsafe void GetWifiAPPageInfo(ref int currPage, ref int numTotalPages)
 		{
 			byte* native = (byte*)m_wClient;
-			int totalPages = *(int*)(native + WifiTotalPagesOffset);
 			currPage = *(int*)(native + WifiCurrentPageOffset);
-			numTotalPages = totalPages;
+			numTotalPages = *(int*)(native + WifiTotalPagesOffset);
 		}
 
 		//Get camera Wi-Fi SSID.
